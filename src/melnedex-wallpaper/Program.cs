@@ -122,7 +122,7 @@ namespace SolsaRen {
         internal bool StartWithWindows { get { return startup.Checked; } }
 
         internal SetupForm() {
-            Text = "Bluecrest Live Wallpaper";
+            Text = Program.AppName;
             Width = 510; Height = 315; MinimumSize = new System.Drawing.Size(510,315); MaximumSize = new System.Drawing.Size(510,315);
             StartPosition = FormStartPosition.CenterScreen;
             BackColor = System.Drawing.Color.FromArgb(18,18,21); ForeColor = System.Drawing.Color.FromArgb(241,235,223); Font = new System.Drawing.Font("Segoe UI", 10f);
